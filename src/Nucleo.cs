@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace SyteRel
 {
@@ -83,12 +84,11 @@ namespace SyteRel
         }
 
         /// <summary>
-        /// Compares number by number, so 1.2.9 &lt; 1.2.27 &lt; 1.3.0. "" (nothing installed) is
-        /// below any version.
+        /// Compares number by number, so 1.2.9 &lt; 1.2.27 &lt; 1.3.0. A part that is not a number
+        /// counts as 0, so "" (nothing installed) is below any version.
         /// </summary>
         public static int CompararVersion(string a, string b)
         {
-            if (a == "" || b == "") return (a != "").CompareTo(b != "");
             string[] x = a.Split('.'), y = b.Split('.');
             for (int i = 0; i < Math.Max(x.Length, y.Length); i++)
             {
@@ -151,7 +151,7 @@ namespace SyteRel
             adbUsado = true;
             using (Process p = Process.Start(psi))
             {
-                var error = p.StandardError.ReadToEndAsync();
+                Task<string> error = p.StandardError.ReadToEndAsync();
                 string salida = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 if (p.ExitCode != 0 && !tolerar) throw new Exception("adb " + argumentos + ": " + (error.Result + salida).Trim());
