@@ -252,16 +252,17 @@ namespace SyteRel
             return d;
         }
 
-        private List<string[]> Diferentes(Info a, Dictionary<string, string> enAparato)
+        private static List<string[]> Diferentes(List<string[]> archivos, Dictionary<string, string> enAparato)
         {
             using (MD5 md5 = MD5.Create())
-                return Archivos(a).Where(x => !enAparato.ContainsKey(x[1]) || enAparato[x[1]] != Hex(md5.ComputeHash(File.ReadAllBytes(x[0])))).ToList();
+                return archivos.Where(x => !enAparato.ContainsKey(x[1]) || enAparato[x[1]] != Hex(md5.ComputeHash(File.ReadAllBytes(x[0])))).ToList();
         }
 
         // Cuántos archivos del kit faltan o son distintos en el aparato; 0 es al día.
         public int Comprobar(Info a)
         {
-            return Diferentes(a, Md5Aparato(Archivos(a).Select(x => x[1]))).Count;
+            List<string[]> archivos = Archivos(a);
+            return Diferentes(archivos, Md5Aparato(archivos.Select(x => x[1]))).Count;
         }
 
         private void Paso(int paso, string texto)
@@ -272,8 +273,9 @@ namespace SyteRel
 
         public void Flashear(Info a, bool copia)
         {
-            Dictionary<string, string> enAparato = Md5Aparato(Archivos(a).Select(x => x[1]));
-            List<string[]> cambios = Diferentes(a, enAparato);
+            List<string[]> archivos = Archivos(a);
+            Dictionary<string, string> enAparato = Md5Aparato(archivos.Select(x => x[1]));
+            List<string[]> cambios = Diferentes(archivos, enAparato);
             Paso(1, "Copia de seguridad de " + cambios.Count(x => enAparato.ContainsKey(x[1])) + " archivos");
             if (copia)
             {
