@@ -1,8 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Windows.Forms;
 
 namespace SyteRel {
     internal class Info {
