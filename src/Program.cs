@@ -251,7 +251,7 @@ namespace SyteRel
             }
             if (restaurar)
                 bRestaurar.Bounds = new Rectangle(x, y, bRestaurar.AnchoIdeal(), Estilo.E(48));
-            AcceptButton = actualizar ? (IButtonControl)bActualizar : null;
+            AcceptButton = actualizar ? bActualizar : null;
         }
 
         private void Progreso(int p)
