@@ -514,11 +514,11 @@ namespace SyteRel
             Sistema.EscalaDeArgumentos(args);
             bool todas = args[1] == "todos";
             // A scale of 1.5 adds "_150" to the file name. A scale within 0.01 of 1 adds nothing.
-            string ext = Math.Abs(Estilo.Escala - 1) < 0.01 ? "" : "_" + (int)Math.Round(Estilo.Escala * 100);
+            string sufijo = Math.Abs(Estilo.Escala - 1) < 0.01 ? "" : "_" + (int)Math.Round(Estilo.Escala * 100);
 
             foreach (string estado in todas ? Estados : new string[] { args[1] })
             {
-                string png = todas ? Path.Combine(args[2], "updater_" + estado + ext + ".png") : args[2];
+                string png = todas ? Path.Combine(args[2], "updater_" + estado + sufijo + ".png") : args[2];
                 if (estado == "dialogo_restaurar")
                     Dialogo.Capturar(TituloRestaurar, TextoRestaurar, "Restaurar", "Cancelar", Tono.Aviso, png);
                 else if (estado == "dialogo_empezar")
@@ -570,7 +570,7 @@ namespace SyteRel
         /// Drives the real state methods with a sample device, so previews follow the same code
         /// paths.
         /// </summary>
-        private void PonerVista(string e)
+        private void PonerVista(string estado)
         {
             Info a = new Info
             {
@@ -579,7 +579,7 @@ namespace SyteRel
                 Beldera = "si", Gps = "si", Sd = "vfat", SdTotal = "15558144", SdLibre = "14100000",
                 Legal = "no", Instalada = n.V("beldera_pro")
             };
-            switch (e)
+            switch (estado)
             {
                 case "buscando": Estado(Tono.Trabajo, "Buscando actualizaciones", "Un momento..."); break;
                 case "conecta": EsperarDispositivo(); break;
